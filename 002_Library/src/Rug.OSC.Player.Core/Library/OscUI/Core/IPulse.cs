@@ -1,0 +1,17 @@
+using Rug.Loading;
+using Rug.Osc.Namespaces;
+
+namespace OscNode
+{
+    public delegate void PulseEvent(float detlaTime);
+    
+    /// <summary>
+    /// A IPulse fires on a consistent clock cycle it provides the heartbeat behind the networking pulses
+    /// </summary>
+    public interface IPulse : IObject
+    {
+        float DeltaTime { get; }
+
+        event PulseEvent Pulse;
+    }
+}
