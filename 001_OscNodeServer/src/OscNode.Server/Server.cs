@@ -1,4 +1,5 @@
 using System;
+using Rug;
 using Rug.Osc;
 using Rug.Osc.Connection;
 using Rug.Osc.Reflection;

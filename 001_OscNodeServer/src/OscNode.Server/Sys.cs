@@ -1,4 +1,5 @@
 using System;
+using Rug;
 using System.Linq;
 using Rug.Osc;
 using Rug.Osc.Connection;

@@ -89,6 +89,11 @@ namespace Rug
             }
         }
 
+        public static string[] GetSerialPortNames()
+        {
+            return System.IO.Ports.SerialPort.GetPortNames();
+        }
+
         public static bool IsNullOrEmpty(string str)
         {
             if (str == null)
@@ -385,11 +390,11 @@ namespace Rug
             return false;
         }
 
-        public static void AppendCData(XElement node, string tag, string content)
+        public static void AppendCData(this XElement node, string tag, string content)
         {
             if (string.IsNullOrEmpty(content)) return;
 
-            node.Add(new XElement(tag, new XCData(content)));
+            node.Add(string.IsNullOrEmpty(tag) ? (object)new XCData(content) : new XElement(tag, new XCData(content)));
         }
 
         public static bool IsTrueValue(string value)
@@ -409,7 +414,7 @@ namespace Rug
             return false;
         }
 
-        public static string ReadCData(XElement node, string tag)
+        public static string ReadCData(this XElement node, string tag)
         {
             if(string.IsNullOrEmpty(tag))
             {

@@ -1,0 +1,10 @@
+namespace OscNode.Server
+{
+    public enum HostLifeCycle
+    {
+        NotStarted,
+        Running,
+        Closing,
+        Restarting,
+    }
+}
