@@ -157,7 +157,9 @@ namespace OscNode.Server.Tests
         [Fact]
         public void SysListsPortsSavesRestartsAndCloses()
         {
-            using (Node node = new Node(TickAndNoise))
+            string scenes = "<SceneGroup Name=\"/scenes\"><Scene Name=\"/1\" Id=\"1\"><Script Name=\"/a\" Enabled=\"false\"><![CDATA[# saved\n/tick/enabled true]]></Script></Scene></SceneGroup>";
+
+            using (Node node = new Node(TickAndNoise + scenes))
             {
                 node.Ready();
 
@@ -174,6 +176,7 @@ namespace OscNode.Server.Tests
                 node.Ready();
                 Assert.Equal(new object[] { "/tick/interval", 66 }, node.Client.Ask("/tick/interval"));
                 Assert.Equal(new object[] { "/noise/timingSource", "/tick" }, node.Client.Ask("/noise/timingSource"));
+                Assert.Equal(new object[] { "/scenes/1/a/lines", "# saved", "/tick/enabled true" }, node.Client.Ask("/scenes/1/a/lines"));
 
                 Assert.Equal(0, node.Close());
             }
