@@ -18,7 +18,7 @@ namespace Rug.Loading
     /// <summary>
     /// The element name of a loadable type.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class NameAttribute : Attribute
     {
         public string Name { get; }

@@ -24,11 +24,8 @@ namespace Rug.Osc.Reflection.Serialization
     [AttributeUsage(AttributeTargets.Property)]
     public class OscValueAttribute : Attribute
     {
-        public string Usage { get; }
-
         public OscValueAttribute(string usage = "")
         {
-            this.Usage = usage;
         }
     }
 
