@@ -149,7 +149,7 @@ namespace Rug.Osc.Reflection
 
         public bool CanSet => (this.valueProperty ?? this.Property).SetMethod?.IsPublic == true;
 
-        public string Part => this.Attribute.Address ?? "/" + char.ToLowerInvariant(this.Name[0]) + this.Name.Substring(1);
+        public string Part => this.Attribute.Address ?? "/" + OscType.LowerCamelCase(this.Name);
 
         public string GetAddress(string objectAddress) => this.Part == "/." ? objectAddress : objectAddress + this.Part;
 
@@ -181,6 +181,8 @@ namespace Rug.Osc.Reflection
     public class OscType
     {
         private static readonly ConcurrentDictionary<Type, OscType> types = new ConcurrentDictionary<Type, OscType>();
+
+        private static readonly ConcurrentDictionary<Type, IOscSerializer> serializers = new ConcurrentDictionary<Type, IOscSerializer>();
 
         private readonly List<PropertyInfo> namespaces = new List<PropertyInfo>();
 
@@ -239,8 +241,10 @@ namespace Rug.Osc.Reflection
         {
             OscTypeMember member = Get(type).Members.FirstOrDefault(item => item.Name == memberName);
 
-            return member?.GetAddress(objectAddress) ?? objectAddress + "/" + char.ToLowerInvariant(memberName[0]) + memberName.Substring(1);
+            return member?.GetAddress(objectAddress) ?? objectAddress + "/" + LowerCamelCase(memberName);
         }
+
+        internal static string LowerCamelCase(string name) => char.ToLowerInvariant(name[0]) + name.Substring(1);
 
         public static bool TryGetType(string name, out OscType type)
         {
@@ -404,9 +408,12 @@ namespace Rug.Osc.Reflection
 
         internal static IOscSerializer GetSerializer(Type type)
         {
-            Type serializerType = type.GetCustomAttribute<OscSerializerAttribute>()?.SerializerType;
+            return serializers.GetOrAdd(type, key =>
+            {
+                Type serializerType = key.GetCustomAttribute<OscSerializerAttribute>()?.SerializerType;
 
-            return serializerType == null ? null : (IOscSerializer)Activator.CreateInstance(serializerType, true);
+                return serializerType == null ? null : (IOscSerializer)Activator.CreateInstance(serializerType, true);
+            });
         }
 
         private static bool TryFromString(LoadContext context, Type type, string text, out object value)
