@@ -308,6 +308,9 @@ namespace OscNode.Server
 
             private void OnPacketMessage(OscMessage message)
             {                
+                if (this.isActiveContext == false)
+                    return;
+
                 oscPackageQueue.Mode = this.PackageMessages ? OscPackageBuilderMode.Single : OscPackageBuilderMode.Group;
 
                 if (message.Count != 1)
