@@ -35,16 +35,19 @@ namespace OscNode.Server.Tests
         }
 
         [Fact]
-        public void APackageIsAcknowledgedAndRunsOnceWhenResent()
+        public void APackageIsAcknowledgedToItsSenderAloneAndRunsOnceWhenResent()
         {
+            using (Client other = new Client("127.0.0.3"))
             using (Node node = new Node(Tick, "127.0.0.2"))
             {
                 node.Ready();
+                Assert.Equal(new object[] { "/tick/interval", 20 }, other.Ask("/tick/interval"));
 
                 OscBundle package = new OscBundle(1, new OscMessage("/$pack", 7L), new OscMessage("/tick/interval", 40));
 
                 node.Client.Send(package, Node.ReceivePort);
                 Assert.Contains(node.Client.Receive(message => message.Address == "/$pack"), message => message.Address == "/$pack" && (long)message[0] == 7L);
+                Assert.DoesNotContain(other.Receive(message => false, 300), message => message.Address == "/$pack");
                 Assert.Equal(new object[] { "/tick/interval", 40 }, node.Client.Ask("/tick/interval"));
 
                 node.Client.Send("/tick/interval", 30);
