@@ -104,10 +104,11 @@ namespace OscNode.Server.Tests
                 {
                     SpinWait.SpinUntil(() => File.Exists($"{folder}/node") && File.Exists($"{folder}/device"), 5000);
 
-                    using (Node node = new Node(Tick + $"<SlipOsc Name=\"/slip\" Port=\"Unix:{folder}/node\" /><SlipOsc Name=\"/none\" Port=\"Unix:{folder}/none\" />"))
+                    using (Node node = new Node(Tick + $"<SlipOsc Name=\"/slip\" Port=\"Unix:{folder}/node\" /><SlipOsc Name=\"/none\" Port=\"Unix:{folder}/none\" /><SlipOsc Name=\"/windows\" Port=\"Win32NT:COM3\" />"))
                     {
                         node.Ready();
                         Assert.Contains($"/none: Could not connect to slip osc port \"{folder}/none\".", Node.Output);
+                        Assert.Contains("/windows: Could not connect to slip osc port \"\".", Node.Output);
 
                         byte[] message = new OscMessage("/tick/interval", 0xDB, 0xC0).ToByteArray();
                         byte[] frame = new byte[] { 0xC0 }.Concat(message.SelectMany(b => b == 0xC0 ? new byte[] { 0xDB, 0xDC } : b == 0xDB ? new byte[] { 0xDB, 0xDD } : new[] { b })).Concat(new byte[] { 0xC0 }).ToArray();

@@ -37,7 +37,7 @@ namespace OscNode.Server
         
         public string PlatformValue
         {
-            get { return values[Environment.OSVersion.Platform]; }
+            get { return values.TryGetValue(Environment.OSVersion.Platform, out string value) ? value : null; }
             set { values[Environment.OSVersion.Platform] = value; }
         }
 
