@@ -30,7 +30,6 @@ namespace OscNode.Server
             this.Reporter = reporter;
 
             this.PackageMessages = packageMessages;
-            this.ConnectionInfo = null;
         }
 
         public void Connect()
