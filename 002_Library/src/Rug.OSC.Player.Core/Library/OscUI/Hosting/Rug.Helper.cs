@@ -82,6 +82,11 @@ namespace Rug
                     file.MoveTo(destFile.FullName);
                 }
 
+                foreach (DirectoryInfo subDirectory in sourceDir.GetDirectories())
+                {
+                    MoveDirectory(subDirectory.FullName, Path.Combine(destDir.FullName, subDirectory.Name), deleteOriginal);
+                }
+
                 if (deleteOriginal)
                 {
                     sourceDir.Delete(true);
