@@ -44,9 +44,9 @@ namespace OscNode
 
             public bool FromMessage(Rug.Osc.OscMessage message, ref int argumentIndex, out Bounds2D value, out string errorMessage)
             {
-                float[] values = new float[4];
+                float[] values = new float[ArgumentCount];
 
-                if (argumentIndex + 4 > message.Count)
+                if (argumentIndex + ArgumentCount > message.Count)
                 {
                     errorMessage = TooFewArguments;
                     value = new Bounds2D();
@@ -79,7 +79,7 @@ namespace OscNode
 
             public bool ToMessage(object[] arguments, ref int argumentIndex, Bounds2D value, out string errorMessage)
             {
-                if (argumentIndex + 4 > arguments.Length)
+                if (argumentIndex + ArgumentCount > arguments.Length)
                 {
                     errorMessage = TooFewArguments;
                     return false;
