@@ -50,7 +50,7 @@ namespace OscNode.Server
 
             OscPackageListener.PacketReceived += Listener_PacketReceived;
             OscPackageListener.BeginSessionContext += Listener_BeginSessionContext;
-            OscPackageListener.PackageConfirmed += Listener_PacketConfirmed;
+            OscPackageListener.PackageConfirmed += Listener_PackageConfirmed;
             OscPackageListener.EndSessionContext += Listener_EndSessionContext;
             OscPackageListener.PackageExpired += Listener_PackageExpired;
             OscPackageListener.InnerExceptionThrown += Listener_InnerExceptionThrown;
@@ -85,11 +85,11 @@ namespace OscNode.Server
         {
             List<ServerSession> clear = new List<ServerSession>();
 
-            var ts = new TimeSpan(0, 0, 30);
+            var sessionTimeout = new TimeSpan(0, 0, 30);
 
             while (closing == false)
             {
-                var threshold = DateTime.UtcNow.Subtract(ts);
+                var threshold = DateTime.UtcNow.Subtract(sessionTimeout);
                 
                 lock (sessionSync)
                 {
@@ -193,12 +193,12 @@ namespace OscNode.Server
             }
         }
 
-        private void Listener_InnerExceptionThrown(Exception obj)
+        private void Listener_InnerExceptionThrown(Exception exception)
         {
-            Reporter.PrintException(obj, "Exception thrown in the listener thread.");
+            Reporter.PrintException(exception, "Exception thrown in the listener thread.");
         }
 
-        private void Listener_PacketConfirmed(ulong id)
+        private void Listener_PackageConfirmed(ulong id)
         {
             Reporter.PrintDebug("Packet confirmed {0} ({1})", id, activeSession.IPEndPoint);
         }

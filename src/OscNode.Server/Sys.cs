@@ -39,7 +39,7 @@ namespace OscNode.Server
         [OscMethod(null, "")]
         public void ComPorts()
         {
-            object[] ports = Helper.GetSerialPortNames().Select((s, o) => (object)s).ToArray();
+            object[] ports = Helper.GetSerialPortNames().Select(portName => (object)portName).ToArray();
 
             OscConnection.Send(OscType.GetMemberAddress(this.GetType(), Name.OscAddress, MethodBase.GetCurrentMethod().Name), ports);
         }

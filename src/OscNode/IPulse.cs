@@ -3,7 +3,7 @@ using Rug.Osc.Namespaces;
 
 namespace OscNode
 {
-    public delegate void PulseEvent(float detlaTime);
+    public delegate void PulseEvent(float deltaTime);
     
     /// <summary>
     /// A IPulse fires on a consistent clock cycle it provides the heartbeat behind the networking pulses
