@@ -158,7 +158,7 @@ namespace OscNode.Server
         {
             lock (sessionSync)
             {
-                ServerSession session = activeSession;
+                ServerSession session;
                 Reporter.PrintDebug(Direction.In, ipEndPoint,"Acquire session {0}", ipEndPoint);
 
                 if (sessions.TryGetValue(ipEndPoint, out session) == false)
